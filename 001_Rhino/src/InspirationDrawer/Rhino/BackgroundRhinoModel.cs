@@ -407,6 +407,13 @@ internal static class BackgroundRhinoModel
         finally { if (File.Exists(staging)) File.Delete(staging); }
     }
 
+    /// <summary>The review sheet of every object in an archive, such as snapshot.3dm.</summary>
+    internal static byte[] PreviewArchive(string path)
+    {
+        using var archive = File3dm.Read(path) ?? throw new InvalidDataException("Rhino could not read the archive.");
+        return ReviewSheet(ReadArchiveParts(archive));
+    }
+
     /// <summary>This is the modeling kernel's own preview. It is produced from the actual Rhino Meshes.</summary>
     static byte[] Preview(RhinoDoc doc) => ReviewSheet(CurrentReviewParts(doc));
 
