@@ -115,9 +115,10 @@ namespace Rhino.DocObjects
         }
     }
 
-    public class ArchiveTable<T>(List<T> items) : IEnumerable<T> where T : class
+    public class ArchiveTable<T> : IEnumerable<T> where T : class
     {
-        internal readonly List<T> Items = items;
+        internal readonly List<T> Items;
+        internal ArchiveTable(List<T> items) => Items = items;
         public T? FindIndex(int index) => index >= 0 && index < Items.Count ? Items[index] : null;
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -138,20 +139,26 @@ namespace Rhino.FileIO
         public bool SaveUserData { get; set; }
     }
 
-    public sealed class File3dmSettings(Archive archive)
+    public sealed class File3dmSettings
     {
+        readonly Archive archive;
+        internal File3dmSettings(Archive model) => archive = model;
         public UnitSystem ModelUnitSystem { get => archive.Units; set => archive.Units = value; }
         public double ModelAbsoluteTolerance { get => archive.Tolerance; set => archive.Tolerance = value; }
     }
 
-    public sealed class File3dmObject(RhinoObject item)
+    public sealed class File3dmObject
     {
+        readonly RhinoObject item;
+        internal File3dmObject(RhinoObject stored) => item = stored;
         public ObjectAttributes Attributes => item.Attributes;
         public GeometryBase Geometry => item.Geometry;
     }
 
-    public sealed class File3dmObjectTable(Archive archive) : IEnumerable<File3dmObject>
+    public sealed class File3dmObjectTable : IEnumerable<File3dmObject>
     {
+        readonly Archive archive;
+        internal File3dmObjectTable(Archive model) => archive = model;
         public int Count => archive.Objects.Count;
         public Guid Add(GeometryBase geometry, ObjectAttributes attributes) => archive.Add(geometry, attributes);
         public IEnumerator<File3dmObject> GetEnumerator() => archive.Objects.Select(o => new File3dmObject(o)).GetEnumerator();
@@ -181,7 +188,7 @@ namespace Rhino.FileIO
 
     /// <summary>What a document or archive holds, and its JSON file: units, tolerance, layers, materials, and
     /// objects with their attributes and Brep, SubD, Mesh or Extrusion geometry. Doubles round-trip exactly.</summary>
-    public sealed class Archive
+    internal sealed class Archive
     {
         internal UnitSystem Units = UnitSystem.Millimeters;
         internal double Tolerance = 0.001;
