@@ -80,7 +80,7 @@ public class WorkerTests
         worker.Build("""{"operation":"box","size":[1,1,1],"origin":[6,0,0]}""");
         // The snapshot as a host would leave it: one object hidden, one on a hidden layer.
         var snapshot = JsonNode.Parse(File.ReadAllText(Path.Combine(worker.Folder, "working.3dm")))!;
-        snapshot["layers"]!.AsArray().Add(new JsonObject { ["name"] = "Off", ["visible"] = false });
+        snapshot["layers"]!.AsArray().Add(new JsonObject { ["visible"] = false });
         snapshot["objects"]![1]!["mode"] = "Hidden";
         snapshot["objects"]![2]!["layer"] = 1;
         File.WriteAllText(Path.Combine(worker.Folder, "snapshot.3dm"), snapshot.ToJsonString());

@@ -8,7 +8,7 @@ namespace Rhino.Geometry
     public enum BrepSolidOrientation { None = 0, Outward = 1, Inward = -1, Unknown = 2 }
     public enum EdgeAdjacency { None, Naked, Interior, NonManifold }
     public enum BrepLoopType { Unknown, Outer, Inner }
-    public enum LoftType { Normal, Loose, Tight, Straight }
+    public enum LoftType { Normal = 0, Straight = 3 }
 
     /// <summary>One planar face: its outer loop first, then its holes; the right-hand normal of the outer
     /// loop points out of the solid, and holes run the other way.</summary>

@@ -8,7 +8,7 @@ using Rhino.Geometry;
 
 namespace Rhino
 {
-    public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4, Inches = 8 }
+    public enum UnitSystem { None = 0, Millimeters = 2 }
 
     public sealed class RhinoDoc : IDisposable
     {
@@ -36,9 +36,9 @@ namespace Rhino
 
 namespace Rhino.DocObjects
 {
-    public enum ObjectMode { Normal = 0, Hidden = 1, Locked = 2, InstanceDefinitionObject = 3 }
-    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
-    public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1, MaterialFromParent = 3 }
+    public enum ObjectMode { Normal = 0, Hidden = 1, InstanceDefinitionObject = 3 }
+    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1 }
+    public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1 }
 
     public sealed class ObjectAttributes : IDisposable
     {
@@ -67,7 +67,6 @@ namespace Rhino.DocObjects
 
     public sealed class Layer
     {
-        public string Name { get; set; } = "Default";
         public bool IsVisible { get; set; } = true;
     }
 
@@ -217,7 +216,7 @@ namespace Rhino.FileIO
         {
             ["units"] = Units.ToString(),
             ["tolerance"] = Tolerance,
-            ["layers"] = new JsonArray([.. Layers.Select(l => new JsonObject { ["name"] = l.Name, ["visible"] = l.IsVisible })]),
+            ["layers"] = new JsonArray([.. Layers.Select(l => new JsonObject { ["visible"] = l.IsVisible })]),
             ["materials"] = new JsonArray([.. Materials.Select(m => new JsonObject
             {
                 ["id"] = m.Id, ["name"] = m.Name, ["diffuse"] = m.DiffuseColor.ToArgb(), ["transparency"] = m.Transparency, ["deleted"] = m.IsDeleted
@@ -237,7 +236,7 @@ namespace Rhino.FileIO
             {
                 Units = Enum.Parse<UnitSystem>(json["units"]!.GetValue<string>()),
                 Tolerance = json["tolerance"]!.GetValue<double>(),
-                Layers = [.. json["layers"]!.AsArray().Select(l => new Layer { Name = l!["name"]!.GetValue<string>(), IsVisible = l["visible"]!.GetValue<bool>() })],
+                Layers = [.. json["layers"]!.AsArray().Select(l => new Layer { IsVisible = l!["visible"]!.GetValue<bool>() })],
                 Materials = [.. json["materials"]!.AsArray().Select((m, i) => new Material
                 {
                     Id = m!["id"]!.GetValue<Guid>(), Name = m["name"]!.GetValue<string>(), DiffuseColor = Color.FromArgb(m["diffuse"]!.GetValue<int>()),

@@ -7,13 +7,13 @@ namespace Rhino.DocObjects
     [Flags]
     public enum ObjectType : uint
     {
-        None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, SubD = 0x40000, Extrusion = 0x40000000
+        None = 0, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, SubD = 0x40000, Extrusion = 0x40000000
     }
 }
 
 namespace Rhino.Geometry
 {
-    public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot, UniformPeriodic }
+    public enum CurveKnotStyle { UniformPeriodic = 3 }
 
     public abstract class GeometryBase : IDisposable
     {

@@ -4,8 +4,8 @@ using Rhino.DocObjects;
 
 namespace Rhino.Geometry
 {
-    public enum SubDEdgeTag { Unset, Smooth, Crease }
-    public enum SubDVertexTag { Unset, Smooth, Crease, Corner, Dart }
+    public enum SubDEdgeTag { Smooth = 1, Crease = 2 }
+    public enum SubDVertexTag { Smooth = 1, Crease = 2, Corner = 3, Dart = 4 }
 
     public sealed class SubDCreationOptions
     {
