@@ -134,8 +134,7 @@ namespace Rhino.Geometry
 
     public class RevSurface : Surface
     {
-        internal readonly bool FullTurn;
-        RevSurface(List<BrepFaceData> faces, bool fullTurn) : base(faces) => FullTurn = fullTurn;
+        RevSurface(List<BrepFaceData> faces) : base(faces) { }
 
         /// <summary>The profile turned about the axis line, PerTurn spans a full turn. A profile point on the
         /// axis stays one point, so the strips there close into triangles.</summary>
@@ -154,7 +153,7 @@ namespace Rhino.Geometry
             if (fullTurn) rings[steps] = rings[0];
             var faces = new List<BrepFaceData>();
             for (var i = 0; i < steps; i++) faces.AddRange(Brep.Strips(rings[i]!, rings[i + 1]!));
-            return new RevSurface(faces, fullTurn);
+            return new RevSurface(faces);
         }
     }
 
