@@ -16,6 +16,7 @@ namespace Rhino.Geometry
     {
         internal BrepFaceData Map(Func<Point3d, Point3d> map) => new([.. Loops.Select(l => l.Select(map).ToList())]);
         internal Plane? Plane => Planes.Fit(Loops[0]);
+        internal IEnumerable<Point3d> Points => Loops.SelectMany(l => l);
 
         /// <summary>Area vector: normal times area, holes subtracted.</summary>
         internal Vector3d Area()
@@ -71,13 +72,22 @@ namespace Rhino.Geometry
     {
         internal List<BrepFaceData> FaceData;
         Topology? topology;
+        List<(Point3d A, Point3d B, Point3d C)>? triangles;
 
         internal Brep(IEnumerable<BrepFaceData> faces) => FaceData = [.. faces];
 
         public override ObjectType ObjectType => ObjectType.Brep;
-        internal override IEnumerable<Point3d> Points => FaceData.SelectMany(f => f.Loops.SelectMany(l => l));
-        public override bool IsValid => FaceData.Count > 0 && FaceData.All(f => f.Loops.All(l => l.Count >= 3) && new BrepFace(f).IsPlanar(1e-6 * (1 + Size))) && base.IsValid;
-        double Size => GetBoundingBox(true) is var box ? box.Max.DistanceTo(box.Min) : 0;
+        internal override IEnumerable<Point3d> Points => FaceData.SelectMany(f => f.Points);
+
+        /// <summary>Every face flat within a millionth of the Brep's size, and every loop at least a triangle.</summary>
+        public override bool IsValid
+        {
+            get
+            {
+                var box = GetBoundingBox(true); var tolerance = 1e-6 * (1 + box.Max.DistanceTo(box.Min));
+                return FaceData.Count > 0 && FaceData.All(f => f.Loops.All(l => l.Count >= 3) && new BrepFace(f).IsPlanar(tolerance)) && base.IsValid;
+            }
+        }
 
         public IReadOnlyList<BrepFace> Faces => [.. FaceData.Select(f => new BrepFace(f))];
         public IReadOnlyList<BrepEdge> Edges => Topo.Edges;
@@ -115,7 +125,7 @@ namespace Rhino.Geometry
 
         internal double SignedVolume() => FaceData.Sum(f => (f.Loops[0][0] - Point3d.Origin) * f.Area()) / 3;
 
-        public void Flip() { FaceData = [.. FaceData.Select(f => new BrepFaceData([.. f.Loops.Select(l => Enumerable.Reverse(l).ToList())]))]; topology = null; }
+        public void Flip() { FaceData = [.. FaceData.Select(f => new BrepFaceData([.. f.Loops.Select(l => Enumerable.Reverse(l).ToList())]))]; Changed(); }
         public Brep DuplicateBrep() => new(FaceData.Select(f => f.Map(p => p)));
         public override GeometryBase Duplicate() => DuplicateBrep();
 
@@ -124,7 +134,7 @@ namespace Rhino.Geometry
             if (!xform.IsValid) return false;
             FaceData = [.. FaceData.Select(f => f.Map(xform.Apply))];
             if (xform.Determinant < 0) Flip();
-            topology = null;
+            Changed();
             return true;
         }
 
@@ -157,7 +167,10 @@ namespace Rhino.Geometry
             return Math.Abs(solidAngle) > 2 * Math.PI;
         }
 
-        internal IEnumerable<(Point3d A, Point3d B, Point3d C)> Triangles() => FaceData.SelectMany(f => f.Triangles());
+        /// <summary>The faces' triangles, made once until the faces change.</summary>
+        internal List<(Point3d A, Point3d B, Point3d C)> Triangles() => triangles ??= [.. FaceData.SelectMany(f => f.Triangles())];
+
+        void Changed() { topology = null; triangles = null; }
 
         static Point3d ClosestOnTriangle(Point3d p, Point3d a, Point3d b, Point3d c)
         {
@@ -215,7 +228,7 @@ namespace Rhino.Geometry
             var parent = Enumerable.Range(0, faces.Count).ToArray();
             int Find(int i) => parent[i] == i ? i : parent[i] = Find(parent[i]);
             var owner = new Dictionary<(long, long, long), int>();
-            for (var i = 0; i < faces.Count; i++) foreach (var p in faces[i].Loops.SelectMany(l => l))
+            for (var i = 0; i < faces.Count; i++) foreach (var p in faces[i].Points)
                 if (owner.TryGetValue(Key.Of(p), out var j)) parent[Find(i)] = Find(j); else owner[Key.Of(p)] = i;
             return [.. Enumerable.Range(0, faces.Count).GroupBy(Find).Select(g => g.Select(i => faces[i]).ToList())];
         }
@@ -241,7 +254,7 @@ namespace Rhino.Geometry
 
         internal Topology(List<BrepFaceData> faces)
         {
-            var points = faces.SelectMany(f => f.Loops.SelectMany(l => l)).DistinctBy(Key.Of).ToList();
+            var points = faces.SelectMany(f => f.Points).DistinctBy(Key.Of).ToList();
             var uses = new Dictionary<((long, long, long), (long, long, long)), (int Forward, int Backward)>();
             var segments = new List<(Point3d, Point3d, (long, long, long) A, (long, long, long) B)>();
             foreach (var loop in faces.SelectMany(f => f.Loops)) for (var i = 0; i < loop.Count; i++)

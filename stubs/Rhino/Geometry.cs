@@ -123,7 +123,7 @@ namespace Rhino.Geometry
         public override ObjectType ObjectType => ObjectType.Surface;
         public override GeometryBase Duplicate() => new Surface(Faces);
         public override bool Transform(Transform xform) => false;
-        internal override IEnumerable<Point3d> Points => Faces.SelectMany(f => f.Loops.SelectMany(l => l));
+        internal override IEnumerable<Point3d> Points => Faces.SelectMany(f => f.Points);
 
         /// <summary>The ruled side of a profile swept along a vector: one face a segment.</summary>
         public static Surface? CreateExtrusion(Curve profile, Vector3d direction) =>
