@@ -68,6 +68,7 @@ public class WorkerTests
         Assert.Equal((1152, 808), Worker.PngSize(File.ReadAllBytes(file["preview"]!.GetValue<string>())));
         var readback = export["readback"]!;
         Assert.True(readback["ok"]!.GetValue<bool>());
+        Assert.True(export["proofOfSave"]!.GetValue<bool>());
         Assert.Equal(1, readback["solidCount"]!.GetValue<int>());
         Assert.Equal([10, 20, 30], Worker.Numbers(readback["max"]));
     }

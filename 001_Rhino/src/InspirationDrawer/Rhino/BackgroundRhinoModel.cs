@@ -632,7 +632,7 @@ internal static class BackgroundRhinoModel
             File.Move(temp, stagedModel); published = false;
             if (!previewPublished) return new { files = new[] { new { id = token, name = "Rhino 模型.3dm", path = stagedModel, kind = "3dm", bytes } }, triangles = preparedReview.triangles, readback = preparedReview.metadata, proofOfSave = true };
             return new { files = new[] {
-                new { id = token, name = "Rhino 模型.3dm", path = stagedModel, kind = "3dm", preview = stagedPreview, bytes } }, triangles = preparedReview.triangles, readback = preparedReview.metadata };
+                new { id = token, name = "Rhino 模型.3dm", path = stagedModel, kind = "3dm", preview = stagedPreview, bytes } }, triangles = preparedReview.triangles, readback = preparedReview.metadata, proofOfSave = true };
         }
         catch { if (previewPublished) File.Delete(stagedPreview); throw; }
         finally { if (shortReview is not null) File.Delete(shortReview); if (published) File.Delete(temp); }
