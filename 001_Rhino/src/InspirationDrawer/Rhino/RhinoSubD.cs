@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 using Rhino.Collections;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Exchange = System.ValueTuple<Rhino.Geometry.Point3d, int>;
+using IndexedPoint = System.ValueTuple<Rhino.Geometry.Point3d, int>;
 
 namespace InspirationDrawer.Rhino
 {
@@ -66,7 +66,7 @@ namespace InspirationDrawer.Rhino
             }
             // Points must be exactly distinct. The crease lookup builds a dictionary keyed by
             // point, which would throw on duplicates.
-            var duplicatePoints = points.Select((point, index) => new Exchange(point, index)).GroupBy(entry => entry.Item1)
+            var duplicatePoints = points.Select((point, index) => new IndexedPoint(point, index)).GroupBy(entry => entry.Item1)
                 .FirstOrDefault(group => group.Count() > 1);
             if (duplicatePoints != null) throw new ArgumentException("Duplicate cageVertices at indices "
                 + string.Join(", ", duplicatePoints.Take(8).Select(entry => entry.Item2)) + ". Use one shared vertex index in the adjoining faces.");
@@ -151,7 +151,7 @@ namespace InspirationDrawer.Rhino
                 {
                     if (creases.Count > MaxCreaseEdges) throw new ArgumentException("Too many creases in one step.");
                     // Maps each SubD edge back to input vertex indices by its exact control point.
-                    var byPoint = points.Select((point, index) => new Exchange(point, index)).ToDictionary(entry => entry.Item1, entry => entry.Item2);
+                    var byPoint = points.Select((point, index) => new IndexedPoint(point, index)).ToDictionary(entry => entry.Item1, entry => entry.Item2);
                     var nativeEdges = subD.Edges.ToDictionary(edge => UndirectedEdge(byPoint[edge.VertexFrom.ControlNetPoint],
                         byPoint[edge.VertexTo.ControlNetPoint]));
                     var updated = creases.Select(crease =>
