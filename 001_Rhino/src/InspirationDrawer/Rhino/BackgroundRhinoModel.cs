@@ -722,8 +722,8 @@ internal static class BackgroundRhinoModel
 
     static uint PartCrc(RhinoDoc doc, Guid id)
     {
-        var simpleGeometry = doc.Objects.FindId(id)?.Geometry;
-        return (simpleGeometry is Brep or SubD ? simpleGeometry : null)?.DataCRC(0) is { } crc
+        var geometry = doc.Objects.FindId(id)?.Geometry;
+        return (geometry is Brep or SubD ? geometry : null)?.DataCRC(0) is { } crc
             ? crc : throw new ArgumentException($"preserveIds: part {id} is missing or not a model part.");
     }
 
