@@ -35,9 +35,8 @@ public static class HtmlClipboard
 {
     public static byte[] Encode(string fragment)
     {
-        Encoding utf8 = Encoding.UTF8; CultureInfo invariant = CultureInfo.InvariantCulture;
         const string template = "Version:1.0\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n";
-        int headerLength = utf8.GetByteCount(string.Format(invariant, template, 0, 0, 0, 0));
+        int headerLength = Encoding.UTF8.GetByteCount(string.Format(CultureInfo.InvariantCulture, template, 0, 0, 0, 0));
         int startFragment = headerLength + Encoding.UTF8.GetByteCount("<html><body><!--StartFragment-->");
         int endFragment = startFragment + Encoding.UTF8.GetByteCount(fragment);
         string header = string.Format(CultureInfo.InvariantCulture, template, headerLength,

@@ -438,7 +438,7 @@ internal static class BackgroundRhinoModel
             var current = CurrentReviewParts(saved);
             if (current.Length == 0) throw new InvalidOperationException("There is no model to export.");
             var (readback, preview) = ReviewSavedFile(path, current);
-            return (current.Length, (object)readback, preview);
+            return (current.Length, readback, preview);
         });
     }
 
@@ -464,9 +464,8 @@ internal static class BackgroundRhinoModel
         var bounds = duplicate.GetBoundingBox(true);
         if (!bounds.IsValid) throw new InvalidDataException("3DM review: invalid bounds for " + part.Id + '.');
         var solid = (shape as Brep) is { IsSolid: true } || (shape as SubD) is { IsSolid: true };
-        Brep? shapeBrep = shape as Brep;
         return new ReviewObjectFacts(part.Id, part.Name, shape.ObjectType.ToString(), shape.IsValid, shape is Mesh, solid,
-            shapeBrep?.Edges.Count(e => e.Valence == EdgeAdjacency.Naked) ?? (shape as SubD)?.Edges.Count(e => e.FaceCount == 1) ?? 0,
+            (shape as Brep)?.Edges.Count(e => e.Valence == EdgeAdjacency.Naked) ?? (shape as SubD)?.Edges.Count(e => e.FaceCount == 1) ?? 0,
             Coordinates(bounds.Min), Coordinates(bounds.Max), part.Material?.id, part.Material?.diffuse, part.Material?.transparency);
     }
 
@@ -679,7 +678,7 @@ internal static class BackgroundRhinoModel
         {
             if (!extended.Transform(Transform.Scale(plane, scale[0], scale[1], scale[2])) || !extended.IsSolid || !extended.IsValid)
                 throw new InvalidOperationException("Axial extension did not produce a valid solid cutter.");
-            return extended!;
+            return extended;
         }
         catch { extended.Dispose(); throw; }
     }
