@@ -663,7 +663,7 @@ internal static class BackgroundRhinoModel
         if (cutters.Length != 1 || node is not JsonObject o) throw new ArgumentException("cutterExtension requires a single cutter and {direction, distance}.");
         var direction = o["direction"]?.GetValue<string>();
         if (direction is not ("+X" or "-X" or "+Y" or "-Y" or "+Z" or "-Z")) throw new ArgumentException("cutterExtension.direction must be a signed world axis.");
-        var distance = Number(o["distance"], .05, 100000);
+        var distance = Length(o["distance"]);
         var cutterBox = cutters[0].GetBoundingBox(true);
         var axis = "XYZ".IndexOf(direction[1]);
         var span = cutterBox.Max[axis] - cutterBox.Min[axis];
