@@ -145,14 +145,14 @@ namespace Rhino.Geometry
             if (!axis.Unitize() || !(sweep > 0) || sweep > 2 * Math.PI + 1e-12 || revoluteCurve.Vertices.Count < 2) return null;
             var fullTurn = sweep >= 2 * Math.PI - 1e-12;
             var steps = Math.Max(1, (int)Math.Ceiling(sweep / (2 * Math.PI) * Sampling.PerTurn - 1e-9));
-            var rings = Enumerable.Range(0, steps + 1).Select(i => fullTurn && i == steps ? null : revoluteCurve.Vertices.Select(p =>
+            var rings = Enumerable.Range(0, fullTurn ? steps : steps + 1).Select(i => revoluteCurve.Vertices.Select(p =>
             {
                 var offset = p - axisOfRevolution.From; var radial = offset - axis * (offset * axis);
                 return radial.Length <= 1e-9 ? p : Geometry.Transform.Rotation(startAngleRadians + sweep * i / steps, axis, axisOfRevolution.From).Apply(p);
             }).ToList()).ToList();
-            if (fullTurn) rings[steps] = rings[0];
+            if (fullTurn) rings.Add(rings[0]);
             var faces = new List<BrepFaceData>();
-            for (var i = 0; i < steps; i++) faces.AddRange(Brep.Strips(rings[i]!, rings[i + 1]!));
+            for (var i = 0; i < steps; i++) faces.AddRange(Brep.Strips(rings[i], rings[i + 1]));
             return new RevSurface(faces);
         }
     }
